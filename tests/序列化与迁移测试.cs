@@ -84,7 +84,7 @@ public class 序列化与迁移测试
 		Assert.Equal("待重试", 仓库.读取迁移记录(旧用户设置迁移器.默认迁移名称).状态);
 
 		// 另一进程在本次迁移读取候选时完成了迁移（WAL 下读事务不挡别的连接提交）。
-		SQLiteHelper主执行("PRAGMA journal_mode=WAL");
+		数据库.SQLiteHelper.主.cnn.ExecuteScalar<string>("PRAGMA journal_mode=WAL");
 		var 别处完成 = new[] { "x" }.Select<string, string>(x =>
 		{
 			new SQLite用户设置仓库(new SQLiteConnection(路径)).保存迁移记录(new 设置迁移记录 { 迁移名称 = 旧用户设置迁移器.默认迁移名称, 迁移版本 = "1", 状态 = "已完成" });
@@ -117,10 +117,5 @@ public class 序列化与迁移测试
 		var 无此属性 = new SettingsPropertyCollection();
 		无此属性.Add(属性集合["店铺名称"]);
 		Assert.Null(new 旧用户设置迁移器().尝试迁移维护人手机号(仓库, 无此属性, new[] { 文件 }));
-	}
-
-	private static void SQLiteHelper主执行(string 语句)
-	{
-		数据库.SQLiteHelper.主.cnn.ExecuteScalar<string>(语句);
 	}
 }
