@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Configuration;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml.Serialization;
 
@@ -51,7 +55,7 @@ namespace 用户设置存储
 					case SettingsSerializeAs.Xml:
 						return 反序列化Xml(属性.PropertyType, 文本);
 					case SettingsSerializeAs.Binary:
-						return 反序列化Binary(文本);
+						return 反序列化Binary(属性.PropertyType, 文本);
 					default:
 						return 反序列化字符串(属性.PropertyType, 文本);
 				}
@@ -115,11 +119,12 @@ namespace 用户设置存储
 			}
 		}
 
-		private static object 反序列化Binary(string 文本)
+		private static object 反序列化Binary(Type 类型, string 文本)
 		{
 			using (var 内存流 = new MemoryStream(Convert.FromBase64String(文本)))
 			{
-				return new BinaryFormatter().Deserialize(内存流);
+				// 存储的文本可在程序外修改：只还原声明类型及组成它的类型。
+				return new BinaryFormatter { Binder = new 声明类型绑定器(类型) }.Deserialize(内存流);
 			}
 		}
 
@@ -137,6 +142,60 @@ namespace 用户设置存储
 		{
 			return new 设置序列化异常("设置“" + 属性.Name + "”（" +
 				属性.PropertyType.FullName + "）" + 操作 + "失败", 内部异常);
+		}
+
+		private sealed class 声明类型绑定器 : SerializationBinder
+		{
+			private readonly HashSet<Type> 组成类型 = new HashSet<Type>();
+
+			public 声明类型绑定器(Type 声明类型)
+			{
+				收集组成类型(声明类型);
+			}
+
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				var 类型 = 组成类型.FirstOrDefault(x => x.FullName == typeName && x.Assembly.FullName == assemblyName)
+					?? Assembly.Load(assemblyName).GetType(typeName, true);
+				if (!允许(类型))
+				{
+					throw new SerializationException("设置值含有声明类型以外的类型：" + 类型.FullName);
+				}
+				return 类型;
+			}
+
+			private bool 允许(Type 类型)
+			{
+				if (类型.IsArray)
+				{
+					return 允许(类型.GetElementType());
+				}
+				return 组成类型.Contains(类型) || (类型.IsGenericType && 类型.GetGenericArguments().All(允许));
+			}
+
+			private void 收集组成类型(Type 类型)
+			{
+				if (类型 == null || 类型 == typeof(object) || !组成类型.Add(类型))
+				{
+					return;
+				}
+				if (类型.HasElementType)
+				{
+					收集组成类型(类型.GetElementType());
+				}
+				foreach (var 参数 in 类型.GetGenericArguments())
+				{
+					收集组成类型(参数);
+				}
+				收集组成类型(类型.BaseType);
+				foreach (var 字段 in 类型.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				{
+					if (!字段.IsNotSerialized)
+					{
+						收集组成类型(字段.FieldType);
+					}
+				}
+			}
 		}
 	}
 

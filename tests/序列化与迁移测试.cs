@@ -29,6 +29,8 @@ public class 序列化与迁移测试
 
 		var 二进制 = 属性("二进制", typeof(List<int>), SettingsSerializeAs.Binary);
 		Assert.Equal(new List<int> { 1, 2 }, 序列化器.反序列化(二进制, 序列化器.序列化(二进制, new List<int> { 1, 2 })));
+		var 别的类型 = 序列化器.序列化(属性("别的", typeof(StringCollection), SettingsSerializeAs.Binary), 集合);
+		Assert.Throws<设置序列化异常>(() => 序列化器.反序列化(二进制, 别的类型));
 	}
 
 	[Fact]
