@@ -88,6 +88,7 @@ namespace 用户设置存储
             SettingsPropertyCollection 应用属性 = new SettingsPropertyCollection();
             int 数据库命中 = 0;
             int 默认数量 = 0;
+            Dictionary<string, 用户设置记录> 待重试设置 = 读取待重试用户设置();
             foreach (SettingsProperty 属性 in collection)
             {
                 if (!是用户设置(属性))
@@ -111,7 +112,11 @@ namespace 用户设置存储
                 已知用户设置.Add(属性.Name);
 
                 SettingsPropertyValue 属性值 = new SettingsPropertyValue(属性);
-                用户设置记录 存储记录 = 仓库.读取(属性.Name);
+                用户设置记录 存储记录;
+                if (!待重试设置.TryGetValue(属性.Name, out 存储记录))
+                {
+                    存储记录 = 仓库.读取(属性.Name);
+                }
                 if (存储记录 == null)
                 {
                     默认数量++;
